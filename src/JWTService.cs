@@ -72,19 +72,20 @@ namespace ZYProcess_Renletia_PU_Verify_N
         public virtual async Task<ApiResult<Tokens>> Login(string strOperCode, string strPassword)
         {
             var data = await _operatorDal.GetQueryableAsync();
-            data = data.Where(x => x.COPERCODE == strOperCode);
+            data = data.Where(x => x.COPERCODE == strOperCode && x.CPASWORD == strPassword);
             var accountDal = await _accountDal.GetQueryableAsync();
-            var query = (from m in accountDal join n in data on new { CACCCODE = m.CACCCODE } equals new { CACCCODE = n.COPERCODE } select new { n.IOPERID, n.COPERCODE, n.COPERNAME, n.IOPERTYPE, n.CPASWORD, n.IOPERDEL, m.ISTID, m.CACCCODE, m.CACCNAME, m.ISTSTOP, m.IACCID, m.DHTDATE_E_L }).ToList();
+            var staffDal = await _staffDal.GetQueryableAsync();
+            var query = (from m in accountDal join n in data on new { CACCCODE = m.CACCCODE } equals new { CACCCODE = n.COPERCODE } join s in staffDal on m.ISTID equals s.ISTID into staffs from s in staffs.DefaultIfEmpty() select new { n.IOPERID, n.COPERCODE, n.COPERNAME, n.IOPERTYPE, n.IOPERDEL, m.ISTID, s.CSTCODE, s.CSTNAME, m.CACCCODE, m.CACCNAME, m.ISTSTOP, m.IACCID, m.DHTDATE_E_L }).ToList();
             if (query.Count > 0)
             {
-                var staffDal = await _staffDal.GetQueryableAsync();
                 var operatorlist = data.Where(x => x.IOPERID == query[0].IOPERID).ToList();
-                if (operatorlist.Count > 0)
+                var result = CommonExtend.GetResult(() => SetLoginInfo(JArray.FromObject(query).ToJson(), strOperCode, strPassword, false));
+                if (operatorlist.Count > 0 && result.data != null)
                 {
-                    CommonExtend.ExecSql_I($"update [PB_OPERATOR] set updatetime='{DateTime.Now}',requesttoken='{("Bearer " + strPassword).Replace("'", "''")}' where IOPERID={query[0].IOPERID}");
+                    CommonExtend.ExecSql_I($"update [PB_OPERATOR] set updatetime='{DateTime.Now}',requesttoken='{("Bearer " + result.data.AccessToken.TokenContent).Replace("'", "''")}' where IOPERID={query[0].IOPERID}");
                 }
 
-                return CommonExtend.GetResult(() => SetLoginInfo(JArray.FromObject(query).ToJson(), strOperCode, strPassword, false));
+                return result;
             }
             else
             {
@@ -193,7 +194,7 @@ namespace ZYProcess_Renletia_PU_Verify_N
             {
                 code = 200,
                 message = "",
-                data = CreateAccessToken(principal.Claims.ToArray()),
+                data = CreateAccessToken(principal.Claims.Where(x => x.Type != JwtRegisteredClaimNames.Aud).ToArray()),
                 pageindex = 1,
                 pagesize = 1,
                 totalcount = 0

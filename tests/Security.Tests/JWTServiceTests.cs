@@ -46,7 +46,8 @@ namespace Security.Tests
             using var scope = _factory.Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<PBDbContext>();
             db.PB_OPERATOR.Add(new PB_OPERATOR { COPERCODE = strOperCode, COPERNAME = "演示", IOPERTYPE = 1, CPASWORD = "123", IOPERDEL = 0 });
-            db.PB_ACCOUNT.Add(new PB_ACCOUNT { CACCCODE = strOperCode, CACCNAME = "演示帐套", ISTID = 0, ISTSTOP = 0, DHTDATE_E_L = new DateTime(2027, 6, 30) });
+            db.PB_ACCOUNT.Add(new PB_ACCOUNT { CACCCODE = strOperCode, CACCNAME = "演示帐套", ISTID = 7, ISTSTOP = 0, DHTDATE_E_L = new DateTime(2027, 6, 30) });
+            db.PB_STAFF.Add(new PB_STAFF { ISTID = 7, CSTCODE = "S007", CSTNAME = "张三", ISTSTOP = 0 });
             db.SaveChanges();
         }
 
@@ -69,18 +70,22 @@ namespace Security.Tests
 
             var result = await Post("/api/JWT/Login?strOperCode=demo&strPassword=123");
             Assert.Equal(200, result.GetProperty("code").GetInt32());
-            var token = new JwtSecurityTokenHandler().ReadJwtToken(result.GetProperty("data").GetProperty("accessToken").GetProperty("tokenContent").GetString());
+            var strToken = result.GetProperty("data").GetProperty("accessToken").GetProperty("tokenContent").GetString();
+            var token = new JwtSecurityTokenHandler().ReadJwtToken(strToken);
             Assert.Equal("demo", token.Claims.Single(x => x.Type == "COPERCODE").Value);
             Assert.Equal("1", token.Claims.Single(x => x.Type == "IACCID").Value);
             Assert.Equal("2027-06-30", token.Claims.Single(x => x.Type == "DHTDATE_E_L").Value);
-            Assert.Equal("Bearer 123", GetRequestToken("demo"));
+            Assert.Equal("S007", token.Claims.Single(x => x.Type == "CSTCODE").Value);
+            Assert.Equal("张三", token.Claims.Single(x => x.Type == "CSTNAME").Value);
+            Assert.DoesNotContain("CPASWORD", result.GetProperty("data").GetProperty("userInfo").GetString());
+            Assert.Equal("Bearer " + strToken, GetRequestToken("demo"));
 
             //再次登录：读回已写入的 updatetime 后再次写入
-            result = await Post("/api/JWT/Login?strOperCode=demo&strPassword=it's");
+            result = await Post("/api/JWT/Login?strOperCode=demo&strPassword=123");
             Assert.Equal(200, result.GetProperty("code").GetInt32());
-            Assert.Equal("Bearer it's", GetRequestToken("demo"));
 
-            result = await Post("/api/JWT/Login?strOperCode=nobody&strPassword=123");
+            //密码错误不能登录
+            result = await Post("/api/JWT/Login?strOperCode=demo&strPassword=it's");
             Assert.Equal(500, result.GetProperty("code").GetInt32());
             Assert.Equal("用户名或密码错误，无法登录，请重新输入！", result.GetProperty("message").GetString());
         }
@@ -101,8 +106,8 @@ namespace Security.Tests
                 IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(options.SecurityKey))
             }, out _);
 
-            //访问Token不能当刷新Token用
-            var response = await _client.PostAsync("/api/JWT/RefreshToken?strToken=" + Uri.EscapeDataString("Bearer " + tokens.GetProperty("accessToken").GetProperty("tokenContent").GetString()), null);
+            //访问Token（含刷新得到的）不能当刷新Token用
+            var response = await _client.PostAsync("/api/JWT/RefreshToken?strToken=" + Uri.EscapeDataString("Bearer " + result.GetProperty("data").GetProperty("tokenContent").GetString()), null);
             Assert.NotEqual(HttpStatusCode.OK, response.StatusCode);
         }
 
