@@ -149,7 +149,7 @@ namespace ZYProcess_Renletia_PU_Verify_N
             }
         }
 
-        public async Task<ApiResult<Token>> RefreshToken(string _strToken)
+        public async Task<ApiResult<Token>> RefreshToken(string strToken)
         {
             var validationParameters = new TokenValidationParameters
 
@@ -179,18 +179,13 @@ namespace ZYProcess_Renletia_PU_Verify_N
                 ClockSkew = TimeSpan.Zero //缓冲过期时间，设置为0
 
             };
-            string _strBearer = "Bearer";
+            string strBearer = "Bearer";
 
-            string _strcl = _strToken.ToString().Substring(_strBearer.Length + 1, (_strToken.ToString().Length) - (_strBearer.Length + 1));
+            string strJwt = strToken.Substring(strBearer.Length + 1, strToken.Length - (strBearer.Length + 1));
 
-            var principal = new JwtSecurityTokenHandler().ValidateToken(_strcl, validationParameters, out var rawValidatedToken);
+            var principal = new JwtSecurityTokenHandler().ValidateToken(strJwt, validationParameters, out _);
 
-            var jwtSecureToken = rawValidatedToken as JwtSecurityToken;
-
-
-            var rr = jwtSecureToken.Payload.SerializeToJson();
-
-            var news = new ApiResult<Token>
+            return new ApiResult<Token>
             {
                 code = 200,
                 message = "",
@@ -199,7 +194,6 @@ namespace ZYProcess_Renletia_PU_Verify_N
                 pagesize = 1,
                 totalcount = 0
             };
-            return news;
         }
 
         /// <summary>
