@@ -113,7 +113,7 @@ namespace ZYProcess_Renletia_PU_Verify_N
                 long iStid = Convert.ToInt32(jarray[0]["ISTID"]);//职员ID
                 string cStcode = (jarray[0]["CSTCODE"]??"").ToString();//工号
                 string cStname = (jarray[0]["CSTNAME"] ?? "").ToString();//职员姓名
-                int iStSTOP = Convert.ToInt32(jarray[0]["ISTSTOP"]);//是否停用 1是 0 否
+                int iStStop = Convert.ToInt32(jarray[0]["ISTSTOP"]);//是否停用 1是 0 否
                 int iAccid = Convert.ToInt32(jarray[0]["IACCID"]);//帐套编码
                 string cAccname = (jarray[0]["CACCNAME"] ?? "").ToString();//帐套姓名
                 string dHtDate_E_L = (jarray[0]["DHTDATE_E_L"] ?? "").ToString(); //到期日期
@@ -131,12 +131,12 @@ namespace ZYProcess_Renletia_PU_Verify_N
                     new Claim(nameof(PB_OPERATOR.IOPERTYPE), iOpertype.ToString()),
                     new Claim(nameof(PB_OPERATOR.IOPERDEL), iOperdel.ToString()),
                     new Claim(nameof(PB_STAFF.ISTID), iStid.ToString()),
-                    new Claim(nameof(PB_STAFF.CSTCODE), cStcode.ToString()),
-                    new Claim(nameof(PB_STAFF.CSTNAME), cStname.ToString()),
-                    new Claim(nameof(PB_STAFF.ISTSTOP), iStSTOP.ToString()),
+                    new Claim(nameof(PB_STAFF.CSTCODE), cStcode),
+                    new Claim(nameof(PB_STAFF.CSTNAME), cStname),
+                    new Claim(nameof(PB_STAFF.ISTSTOP), iStStop.ToString()),
                     new Claim(nameof(PB_ACCOUNT.IACCID), iAccid.ToString()),
-                    new Claim(nameof(PB_ACCOUNT.CACCNAME), cAccname.ToString()),
-                    new Claim(nameof(PB_ACCOUNT.DHTDATE_E_L), dHtDate_E_L.ToString())
+                    new Claim(nameof(PB_ACCOUNT.CACCNAME), cAccname),
+                    new Claim(nameof(PB_ACCOUNT.DHTDATE_E_L), dHtDate_E_L)
                 };
                 
                 var token = CreateTokens(claims);
