@@ -382,15 +382,15 @@ namespace ZYProcess_Renletia_PU_Verify_N
                 //读取原始字符串的UTF8字节
                 byte[] strOrgByte = Encoding.UTF8.GetBytes(strOrg);
                 // Create a new DES crypto service provider.
-                DESCryptoServiceProvider dESCSP = new DESCryptoServiceProvider();
+                DESCryptoServiceProvider desProvider = new DESCryptoServiceProvider();
                 // Create a memory stream.
-                MemoryStream originalFileStream = new MemoryStream();
+                MemoryStream memoryStream = new MemoryStream();
                 // Create a CryptoStream using the memory stream and the DES crypto encryptor.
-                CryptoStream decryptStr = new(originalFileStream, dESCSP.CreateEncryptor(rgbIV, rgbKey), CryptoStreamMode.Write);
+                CryptoStream encryptStr = new(memoryStream, desProvider.CreateEncryptor(rgbIV, rgbKey), CryptoStreamMode.Write);
                 // Write all data to the stream.
-                decryptStr.Write(strOrgByte, 0, strOrgByte.Length);
-                decryptStr.FlushFinalBlock();
-                sRet = Convert.ToBase64String(originalFileStream.ToArray());
+                encryptStr.Write(strOrgByte, 0, strOrgByte.Length);
+                encryptStr.FlushFinalBlock();
+                sRet = Convert.ToBase64String(memoryStream.ToArray());
             }
             catch { }
             return sRet;
@@ -405,17 +405,17 @@ namespace ZYProcess_Renletia_PU_Verify_N
                 byte[] rgbKey = new byte[8] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
                 byte[] rgbIV = new byte[8] { 0x10, 0x20, 0x30, 0x40, 0x50, 0x60, 0x70, 0x80 };
                 //读取以Base64编码的原始字符串                
-                byte[] strOrgByte = Convert.FromBase64String(strEncrypted);
+                byte[] encryptedBytes = Convert.FromBase64String(strEncrypted);
                 // Create a new DES crypto service provider.
-                DESCryptoServiceProvider dESCSP = new DESCryptoServiceProvider();
+                DESCryptoServiceProvider desProvider = new DESCryptoServiceProvider();
                 // Create a memory stream.
-                MemoryStream originalFileStream = new MemoryStream();
-                // Create a CryptoStream using the memory stream and the DES crypto decortor.
-                CryptoStream decryptStr = new(originalFileStream, dESCSP.CreateDecryptor(rgbIV, rgbKey), CryptoStreamMode.Write);
+                MemoryStream memoryStream = new MemoryStream();
+                // Create a CryptoStream using the memory stream and the DES crypto decryptor.
+                CryptoStream decryptStr = new(memoryStream, desProvider.CreateDecryptor(rgbIV, rgbKey), CryptoStreamMode.Write);
                 
-                decryptStr.Write(strOrgByte, 0, strOrgByte.Length);
+                decryptStr.Write(encryptedBytes, 0, encryptedBytes.Length);
                 decryptStr.FlushFinalBlock();
-                sRet = Encoding.UTF8.GetString(originalFileStream.ToArray());
+                sRet = Encoding.UTF8.GetString(memoryStream.ToArray());
 
             }
             catch { }
